@@ -32,7 +32,7 @@ internal static class VerifiedDownload {
   if(status!=206||range!=expected||length!=end-start+1)throw new InvalidDataException("Range response mismatch");
  }
  internal static byte[] Fetch(long start,long end,long total){
-  var req=(HttpWebRequest)WebRequest.Create(Url);req.AddRange(start,end);req.AllowAutoRedirect=false;req.KeepAlive=false;req.Timeout=20000;req.ReadWriteTimeout=20000;req.UserAgent="TutuVerifiedUpdater/rc52";req.Headers[HttpRequestHeader.AcceptEncoding]="identity";
+  var req=(HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("UPDATE_URL")??Url);req.AddRange(start,end);req.AllowAutoRedirect=false;req.KeepAlive=false;req.Timeout=20000;req.ReadWriteTimeout=20000;req.UserAgent="TutuVerifiedUpdater/rc52";req.Headers[HttpRequestHeader.AcceptEncoding]="identity";
   using(var response=(HttpWebResponse)req.GetResponse()){
    CheckRange((int)response.StatusCode,response.Headers["Content-Range"],response.ContentLength,start,end,total);
    var bytes=new byte[end-start+1];
@@ -68,7 +68,7 @@ internal static class VerifiedDownload {
   // is a junction or symbolic link.
   for(var d=new DirectoryInfo(root);d!=null;d=d.Parent)if((d.Attributes&FileAttributes.ReparsePoint)!=0)throw new IOException("Download directory identity needs verification");
   // The package size plus 32 MiB of headroom must be free on the drive.
-  if(new DriveInfo("D").AvailableFreeSpace < Size+33554432)throw new IOException("Insufficient download space");
+  if(new DriveInfo(Path.GetPathRoot(Path.GetFullPath(root))).AvailableFreeSpace < Size+33554432)throw new IOException("Insufficient download space");
   return Path.Combine(root,"Tutu-Sales-rc52-154dde86.exe");
  }
 }
