@@ -19,7 +19,7 @@ internal static class UpdateServer {
   var range=Regex.Match(request.Headers["Range"]??"",@"^bytes=(\d+)-(\d+)$");
   using(var file=File.OpenRead(path)){
    long start=range.Success?long.Parse(range.Groups[1].Value):-1,end=range.Success?Math.Min(long.Parse(range.Groups[2].Value),file.Length-1):-2;
-   if(start<0||start>end){response.StatusCode=416;return;}
+   if(start>end){response.StatusCode=416;return;}
    var bytes=new byte[end-start+1];file.Position=start;int read=0;while(read<bytes.Length)read+=file.Read(bytes,read,bytes.Length-read);
    response.StatusCode=206;response.Headers["Content-Range"]=string.Format(CultureInfo.InvariantCulture,"bytes {0}-{1}/{2}",start,end,file.Length);
    response.ContentLength64=bytes.Length;response.OutputStream.Write(bytes,0,bytes.Length);
