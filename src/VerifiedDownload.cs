@@ -58,9 +58,9 @@ internal static class VerifiedDownload {
     stream.Write(bytes,0,bytes.Length);stream.Flush();progress(stream.Position);
    }
   }
-  // If the check fails, the .part file stays in place for the next attempt and no target file is
-  // created.
-  Verify(part,size,digest);File.Move(part,target);return target;
+  // If the check fails, the .part file is deleted so that the next attempt downloads it again, and
+  // no target file is created.
+  try{Verify(part,size,digest);}catch(InvalidDataException){File.Delete(part);throw;}File.Move(part,target);return target;
  }
  internal static string ProductionTarget(){
   string root=@"D:\TutuLiveLeadRadar\downloads";Directory.CreateDirectory(root);

@@ -31,10 +31,11 @@ public class DownloadRulesTests {
   File.WriteAllBytes(target+".part",new byte[Package.Length+1]);
   Assert.Throws<InvalidDataException>(()=>VerifiedDownload.Download(target,Package.Length,Digest,Serve,r=>{}));
  }
- [Fact] public void DownloadKeepsThePartAndNoPackageWhenTheDigestDiffers(){
+ [Fact] public void DownloadDropsAPartThatFailsTheDigestSoTheNextAttemptGetsThePackage(){
   var target=Target();
-  Assert.Throws<InvalidDataException>(()=>VerifiedDownload.Download(target,Package.Length,new string('0',64),Serve,r=>{}));
-  Assert.Equal(Package,File.ReadAllBytes(target+".part"));Assert.False(File.Exists(target));
+  Assert.Throws<InvalidDataException>(()=>VerifiedDownload.Download(target,Package.Length,Digest,(s,e,t)=>new byte[e-s+1],r=>{}));
+  Assert.False(File.Exists(target+".part"));Assert.False(File.Exists(target));
+  Assert.Equal(target,VerifiedDownload.Download(target,Package.Length,Digest,Serve,r=>{}));Assert.Equal(Package,File.ReadAllBytes(target));
  }
 
  [Fact] public void ProductionTargetCreatesTheFolderAndRefusesALinkedOne(){

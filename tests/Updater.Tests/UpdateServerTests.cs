@@ -43,11 +43,12 @@ public class UpdateServerTests:IClassFixture<UpdateServerFixture> {
   VerifiedDownload.Download(target,VerifiedDownload.Size,server.Digest,(start,end,total)=>{starts.Add(start);return VerifiedDownload.Fetch(start,end,total);},received=>{});
   Assert.Equal(kept,starts[0]);Assert.Equal((VerifiedDownload.Size-kept+65535)/65536,starts.Count);Assert.Equal(server.Digest,VerifiedDownload.Hash(target));
  }
- [Fact] public void WindowDownloadsTheWholePartAndKeepsNoOtherPackage(){
-  var dir=server.Folder();var folder=Path.Combine(dir,@"D:\TutuLiveLeadRadar\downloads");var part=Path.Combine(folder,"Tutu-Sales-rc52-154dde86.exe.part");
+ [Fact] public void WindowDownloadsTheWholePartAndKeepsNothingThatFailsTheDigest(){
+  var dir=server.Folder();var folder=Path.Combine(dir,@"D:\TutuLiveLeadRadar\downloads");var part=Path.Combine(folder,"Tutu-Sales-rc52-154dde86.exe.part");bool seen=false;
   using(var window=UpdateServerFixture.Mono("Updater.exe","",dir))try{
-   for(var wait=Stopwatch.StartNew();!File.Exists(part)||new FileInfo(part).Length<VerifiedDownload.Size;Thread.Sleep(200))Assert.True(wait.Elapsed.TotalMinutes<3,"the .part did not reach the package size");
-   Thread.Sleep(1000);Assert.Equal(new[]{part},Directory.GetFiles(folder));
+   // The .part is deleted only after all of it has been fetched and has failed the fixed digest.
+   for(var wait=Stopwatch.StartNew();!seen||File.Exists(part);Thread.Sleep(200)){seen|=File.Exists(part);Assert.True(wait.Elapsed.TotalMinutes<3,"the download did not end");}
+   Thread.Sleep(1000);Assert.Empty(Directory.GetFiles(folder));
   }finally{window.Kill();}
  }
 }
