@@ -27,7 +27,7 @@ internal static class Program {
     // Progress is scaled to 0–1000: 15428028 bytes received gives 15428028*1000/30856056 = 500.
     // Once the form is closed, the next report throws on the worker thread and stops the download.
     return VerifiedDownload.Download(VerifiedDownload.ProductionTarget(),VerifiedDownload.Size,VerifiedDownload.Digest,VerifiedDownload.Fetch,received=>{if(form.IsDisposed)throw new OperationCanceledException();form.BeginInvoke(new Action(()=>{bar.Value=(int)(received*1000/VerifiedDownload.Size);label.Text=string.Format("正在下载并校验 rc.52：{0:F1} / {1:F1} MB",received/1048576.0,VerifiedDownload.Size/1048576.0);}));});
-   });label.Text="rc.52 更新包已完整下载，整包校验一致，可以安装。";bar.Value=1000;install.Enabled=true;File.WriteAllText(Path.Combine(Path.GetDirectoryName(target),"rc52-download-proof.json"),"{\"version\":\"1.2.0-rc.52\",\"bytes\":30856056,\"sha256\":\""+VerifiedDownload.Digest+"\",\"verified_at\":\""+DateTimeOffset.Now.ToString("o")+"\"}");}
+   });label.Text="rc.52 更新包已完整下载，整包校验一致，可以安装。";bar.Value=1000;install.Enabled=true;File.WriteAllText(Path.Combine(Path.GetDirectoryName(target),"rc52-download-proof.json"),"{\"version\":\"1.2.0-rc.52\",\"bytes\":"+VerifiedDownload.Size+",\"sha256\":\""+VerifiedDownload.Digest+"\",\"verified_at\":\""+DateTimeOffset.Now.ToString("o")+"\"}");}
    catch(Exception ex){label.Text="下载未完成，已保留完整分段，未启动安装器。\n排查编号："+ex.GetType().Name;}};
   // The check runs again off the UI thread, and any failure shows only the name of the exception
   // type.
