@@ -11,7 +11,7 @@ using System.Security.Cryptography;
 using Xunit;
 
 public class DownloadRulesTests {
- static readonly byte[] Package=Enumerable.Range(0,3*65536-100).Select(i=>(byte)(i*7)).ToArray();
+ static readonly byte[] Package=Enumerable.Range(0,3*VerifiedDownload.Chunk-100).Select(i=>(byte)(i*7)).ToArray();
  static readonly string Digest=BitConverter.ToString(SHA256.Create().ComputeHash(Package)).Replace("-","");
  static byte[] Serve(long start,long end,long total){return Package.Skip((int)start).Take((int)(end-start+1)).ToArray();}
  static string Target(){var dir=Path.Combine(Path.GetTempPath(),Guid.NewGuid().ToString("N"));Directory.CreateDirectory(dir);return Path.Combine(dir,"package.exe");}

@@ -41,7 +41,7 @@ public class UpdateServerTests:IClassFixture<UpdateServerFixture> {
   var target=Path.Combine(server.Folder(),"package.exe");const int kept=100000;var starts=new List<long>();
   using(var source=File.OpenRead(server.File))using(var part=File.Create(target+".part")){var head=new byte[kept];source.Read(head,0,kept);part.Write(head,0,kept);}
   VerifiedDownload.Download(target,VerifiedDownload.Size,server.Digest,(start,end,total)=>{starts.Add(start);return VerifiedDownload.Fetch(start,end,total);},received=>{});
-  Assert.Equal(kept,starts[0]);Assert.Equal((VerifiedDownload.Size-kept+65535)/65536,starts.Count);Assert.Equal(server.Digest,VerifiedDownload.Hash(target));
+  Assert.Equal(kept,starts[0]);Assert.Equal((VerifiedDownload.Size-kept+VerifiedDownload.Chunk-1)/VerifiedDownload.Chunk,starts.Count);Assert.Equal(server.Digest,VerifiedDownload.Hash(target));
  }
  [Fact] public void WindowDownloadsTheWholePartAndKeepsNothingThatFailsTheDigest(){
   var dir=server.Folder();var folder=Path.Combine(dir,@"D:\TutuLiveLeadRadar\downloads");var part=Path.Combine(folder,"Tutu-Sales-rc52-154dde86.exe.part");bool seen=false;
